@@ -236,6 +236,7 @@ namespace PhotoInsightService
 
         protected override void OnStop()
         {
+            Logger.Warn("Stop");
             settingsServer.Stop();
             scheduler.Dispose();
             (database as IDisposable)?.Dispose();
