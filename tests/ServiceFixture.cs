@@ -5,6 +5,8 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using LiteDB;
 using PhotoInsightCore.db;
@@ -56,9 +58,17 @@ namespace PhotoInsight.Tests
 
         public string[] Photos()
         {
-            using (var database = new LiteDatabase($"Filename={DatabasePath};ReadOnly=true"))
+            using (var database = new LiteDatabase($"Filename={DatabasePath};Connection=shared"))
             {
                 return database.GetCollection<Photo>(Database.PhotoCollection).FindAll().Select(x => x.Path).OrderBy(x => x).ToArray();
+            }
+        }
+
+        public string Thumbnail(string photo)
+        {
+            using (var md5 = MD5.Create())
+            {
+                return Path.Combine(Root, "Thumbnails", string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(photo)).Select(x => x.ToString("x2"))) + ".jpg");
             }
         }
 

@@ -26,7 +26,7 @@ namespace PhotoInsight.Tests
         public void StartReportsEachStageAndUpgradesTheNewDatabase()
         {
             Assert.Equal(new[] { "IocLoading", "DatabaseLoading", "DatabaseUpgrading", "DatabaseUpgraded", "Started" }.Select(x => $"{{\"Op\":\"{x}\"}}"), service.Statuses);
-            using (var database = new LiteDatabase($"Filename={service.DatabasePath};ReadOnly=true"))
+            using (var database = new LiteDatabase($"Filename={service.DatabasePath};Connection=shared"))
             {
                 Assert.Equal(1, database.UserVersion);
             }

@@ -167,8 +167,9 @@ namespace PhotoInsightService
         }
 
         /// <summary>
-        /// Removing an exclusion or an included file can bring new files in, so a differential pass
-        /// runs. Removing an inclusion or a share only drops entries, so a cleanup runs. Adding
+        /// Removing an exclusion (folder or file) can bring new files in, so a differential pass
+        /// runs. Removing an inclusion (folder or file) or a share only drops entries, so a cleanup
+        /// runs. Adding
         /// folders changes the whole set, so a full cleanup runs.
         /// </summary>
         private void OnDatabaseSettingsChanged(DatabaseSettings args)
@@ -185,10 +186,10 @@ namespace PhotoInsightService
                     thumbnailCache.MaxCachSizeInMb = args.MaximumCacheSizeInMb;
                     break;
                 case DatabaseSettings.Operation.RemoveExcludedFolder:
-                case DatabaseSettings.Operation.RemoveIncludedFile:
+                case DatabaseSettings.Operation.RemoveExcludedFile:
                     RunAsyncStartedIfNeeded(() => database.Update(DatabaseOperation.Differential));
                     break;
-                case DatabaseSettings.Operation.RemoveExcludedFile:
+                case DatabaseSettings.Operation.RemoveIncludedFile:
                 case DatabaseSettings.Operation.RemoveIncludedFolder:
                 case DatabaseSettings.Operation.RemoveNetworkShare:
                     RunAsyncStartedIfNeeded(() => database.Update(DatabaseOperation.Cleanup));

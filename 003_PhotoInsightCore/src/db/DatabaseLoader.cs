@@ -30,7 +30,7 @@ namespace PhotoInsightCore.db
         /// </summary>
         public LiteDatabase Load()
         {
-            var database = new LiteDatabase(GetPath());
+            var database = new LiteDatabase($"Filename={GetPath()};Connection=shared");
             var pending = upgraders.Where(x => x.Version > database.UserVersion).OrderBy(x => x.Version).ToList();
             if (pending.Any())
             {
