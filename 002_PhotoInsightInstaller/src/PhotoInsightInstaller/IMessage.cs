@@ -1,0 +1,9 @@
+namespace PhotoInsightInstaller
+{
+    /// <summary>
+    /// A message that Messenger carries.
+    /// </summary>
+    public interface IMessage
+    {
+    }
+}
