@@ -32,6 +32,7 @@ namespace PhotoInsight.Tests
         public ServiceFixture()
         {
             FolderHelper.OverrideProgramPath(Root);
+            PhotoInsightCore.Properties.Settings.Default.Reset();
             ServiceSettings.Default.IsFirstTime = true;
             ServiceSettings.Default["UpdatePeriod"] = 1;
             listener.Prefixes.Add("http://127.0.0.1:31418/");
