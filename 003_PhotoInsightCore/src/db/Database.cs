@@ -74,7 +74,7 @@ namespace PhotoInsightCore.db
             if (operation != DatabaseOperation.Cleanup)
             {
                 var settings = Settings.Default;
-                Index(settings.IncludedFolders.Cast<string>().Concat(settings.NetworkShares.Cast<string>()).SelectMany(Walk)
+                Index(Roots(settings).SelectMany(Walk)
                     .Concat(settings.IncludedFiles.Cast<string>().Where(File.Exists)));
             }
         }
@@ -136,7 +136,15 @@ namespace PhotoInsightCore.db
             var settings = Settings.Default;
             return extensions.Contains(Path.GetExtension(path))
                 && !settings.ExcludedFiles.Contains(path) && !settings.ExcludedFolders.Cast<string>().Any(x => IsUnder(path, x))
-                && (settings.IncludedFiles.Contains(path) || settings.IncludedFolders.Cast<string>().Concat(settings.NetworkShares.Cast<string>()).Any(x => IsUnder(path, x)));
+                && (settings.IncludedFiles.Contains(path) || Roots(settings).Any(x => IsUnder(path, x)));
+        }
+
+        /// <summary>
+        /// The folders whose pictures are indexed: the included folders and the network shares.
+        /// </summary>
+        private static IEnumerable<string> Roots(Settings settings)
+        {
+            return settings.IncludedFolders.Cast<string>().Concat(settings.NetworkShares.Cast<string>());
         }
 
         private static bool IsUnder(string path, string folder)
