@@ -306,10 +306,11 @@ namespace PhotoInsightService
         private int PerformRecovery(object parameter)
         {
             // return non-zero to run recovery again, 0 to stop.
+            System.Timers.Timer timer = null;
             try
             {
                 ApplicationRestartRecoveryManager.ApplicationRecoveryInProgress();
-                var timer = new System.Timers.Timer(1000) { AutoReset = true };
+                timer = new System.Timers.Timer(1000) { AutoReset = true };
                 //ping once a second
                 timer.Elapsed += (s, e) => { ApplicationRestartRecoveryManager.ApplicationRecoveryInProgress(); };
                 timer.Start();
@@ -322,7 +323,6 @@ namespace PhotoInsightService
                 // With the null state registered above, the fallback exception is the one logged.
                 HandleException(parameter as Exception ?? new Exception("Perform Recovery"));
 
-                timer.Stop();
                 return 0; //recovery is complete, don't call the recovery function again
             }
             catch (Exception e)
@@ -332,6 +332,8 @@ namespace PhotoInsightService
             }
             finally
             {
+                // Disposing stops the pings, also when the dump or the logging throws.
+                timer?.Dispose();
                 // Notify Restart Manager that the application is finished with recovery procedure.
                 ApplicationRestartRecoveryManager.ApplicationRecoveryFinished(true);
             }

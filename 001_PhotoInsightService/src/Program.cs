@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
@@ -91,8 +92,19 @@ namespace PhotoInsightService
         private static void KillEverythingProcess()
         {
             var processes = Process.GetProcessesByName(EverythingProcessName);
-            // SingleOrDefault throws if more than one matching process runs from this folder.
-            var everything = processes.SingleOrDefault(x => Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) == Path.GetDirectoryName(x.MainModule.FileName));
+            // SingleOrDefault throws if more than one matching process runs from this folder. A
+            // process whose module cannot be read (another session or user, other bitness) is not ours.
+            var everything = processes.SingleOrDefault(x =>
+            {
+                try
+                {
+                    return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) == Path.GetDirectoryName(x.MainModule.FileName);
+                }
+                catch (Win32Exception)
+                {
+                    return false;
+                }
+            });
             everything?.Kill();
         }
 
