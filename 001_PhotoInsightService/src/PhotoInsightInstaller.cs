@@ -31,7 +31,7 @@ namespace PhotoInsightService
             Installers.Add(serviceInstaller);
         }
 
-        protected override void OnAfterInstall(IDictionary savedStated)
+        protected override void OnAfterInstall(IDictionary savedState)
         {
         }
     }

@@ -46,7 +46,7 @@ namespace PhotoInsightService
         /// be upgraded before the database path is read from them. The status updates let the
         /// client follow each stage.
         /// </summary>
-        private void Start(int timeoutInSeconds)
+        private void Start(int updatePeriodInSeconds)
         {
             Logger.Warn("Startup");
 
@@ -120,9 +120,9 @@ namespace PhotoInsightService
             UpdateDatabasePrivilegeIfNeeded(databaseLoader.GetPath());
             Logger.Warn("Database privilege updated");
 
-            // OnUpdate runs every timeoutInSeconds; with the default UpdatePeriod of 60 that is
+            // OnUpdate runs every updatePeriodInSeconds; with the default UpdatePeriod of 60 that is
             // once a minute.
-            scheduler = new Scheduler(OnUpdate, timeoutInSeconds);
+            scheduler = new Scheduler(OnUpdate, updatePeriodInSeconds);
             scheduler.Start();
             Logger.Warn("Scheduler started");
 
@@ -281,7 +281,7 @@ namespace PhotoInsightService
         /// </summary>
         private void RunAsyncStartedIfNeeded(Action lambda)
         {
-            Task.Run(() => { lambda(); });
+            Task.Run(lambda);
             if (!scheduler.IsStarted)
             {
                 scheduler.Start();

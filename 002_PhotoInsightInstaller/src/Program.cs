@@ -39,9 +39,9 @@ public class Program
         // This assembly's version drives the MSI version, both output file names and the bundle
         // version.
         var version = assembly.GetName().Version;
-        var project = BuildMsi(version, rootPath);
+        var msiPath = BuildMsi(version, rootPath);
 
-        BuildBundle(version, rootPath, project);
+        BuildBundle(version, rootPath, msiPath);
     }
 
     private static string BuildMsi(Version version, string rootPath)
@@ -180,7 +180,7 @@ public class Program
         }
     }
 
-    private static void BuildBundle(Version version, string rootPath, string project)
+    private static void BuildBundle(Version version, string rootPath, string msiPath)
     {
         // The package Id is built from the version number, with '.' replaced by '_'
         var msiPackageId = $"{InstallerBaseName}_{version}".Replace(".", "_");
@@ -190,7 +190,7 @@ public class Program
         // MsiProperties.
         var bundle = new Bundle(ProductName,
                     new PackageGroupRef("NetFx40Web"),
-                    new MsiPackage(project) { DisplayInternalUI = false, Name = ProductName, Id = msiPackageId, MsiProperties = "DESTINATION=[Destination];DESKTOPSHORTCUT=[DesktopShortcut]" }
+                    new MsiPackage(msiPath) { DisplayInternalUI = false, Name = ProductName, Id = msiPackageId, MsiProperties = "DESTINATION=[Destination];DESKTOPSHORTCUT=[DesktopShortcut]" }
                     );
 
         bundle.Include(WixExtension.Util);
@@ -209,6 +209,6 @@ public class Program
         bundle.SuppressWixMbaPrereqVars = true;
 
         // Same base name as the MSI with an .exe extension.
-        bundle.Build(Path.ChangeExtension(project, "exe"));
+        bundle.Build(Path.ChangeExtension(msiPath, "exe"));
     }
 }

@@ -74,11 +74,11 @@ namespace PhotoInsightInstaller
                 // the next.
                 foreach (var p in processes)
                 {
-                    var processStarInfo = new ProcessStartInfo("taskkill", string.Format(" /F /PID {0}", p.Id))
+                    var processStartInfo = new ProcessStartInfo("taskkill", string.Format(" /F /PID {0}", p.Id))
                     {
                         Verb = "runas"
                     };
-                    Process.Start(processStarInfo).WaitForExit();
+                    Process.Start(processStartInfo).WaitForExit();
                 }
 
                 return true;
